@@ -82,4 +82,47 @@ public sealed class LineBuffer {
  /// </summary>
  public void Feed(string chunk, Action<string> receive) { foreach(char c in chunk) { if(c=='\n') { if(!overflow) receive(pending.ToString().TrimEnd('\r')); pending.Length=0; overflow=false; } else if(!overflow) { if(pending.Length>=8192) { pending.Length=0; overflow=true; Rejected++; } else pending.Append(c);} } }
 }
+internal sealed class MainForm : Form {
+ readonly string dir; readonly AppSettings settings; readonly ChannelCard[] cards = new ChannelCard[AppInfo.ChannelCount]; readonly TrendChart chart = new TrendChart { Dock = DockStyle.Fill }; readonly CsvLog csv = new CsvLog(); readonly ConcurrentQueue<Sample> queue = new ConcurrentQueue<Sample>(); readonly Timer timer = new Timer { Interval = AppInfo.ScanIntervalMs };
+ readonly ComboBox portBox = new ComboBox { Width = 180 }; readonly Button connectButton = new Button { Text = "Connect", AutoSize = true }, recordButton = new Button { Text = "Record", AutoSize = true }; readonly Label statusLabel = new Label { Dock = DockStyle.Bottom, Height = 24, Padding = new Padding(8, 4, 8, 0) };
+ SerialReader reader; Sample newest; volatile string connection = "Disconnected";
+ public MainForm() {
+  dir = AppSettings.GetDirectory(Application.StartupPath); settings = AppSettings.Load(dir, Application.StartupPath);
+  Text = AppInfo.Name + " " + AppInfo.Version; BackColor = Theme.Background; ForeColor = Theme.Ink; ClientSize = new Size(1180, 780);
+  var grid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 250, ColumnCount = 5, RowCount = 2, Padding = new Padding(8, 8, 2, 2) };
+  for (int i = 0; i < 5; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20)); for (int i = 0; i < 2; i++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+  for (int i = 0; i < cards.Length; i++) { int n = i; var card = cards[i] = new ChannelCard(i);
+   var check = new CheckBox { Checked = true, BackColor = Theme.Colors[i], Bounds = new Rectangle(8, 8, 16, 16) }; check.CheckedChanged += (o, e) => { chart.VisibleChannels[n] = check.Checked; chart.Invalidate(); };
+   var name = new TextBox { Text = settings.ChannelNames[i], MaxLength = 40, Bounds = new Rectangle(30, 6, 160, 20), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, BorderStyle = BorderStyle.None, BackColor = Theme.PanelColor, ForeColor = Theme.Ink }; name.TextChanged += (o, e) => { settings.ChannelNames[n] = name.Text; settings.Save(dir); };
+   card.Controls.Add(check); card.Controls.Add(name); grid.Controls.Add(card, i % 5, i / 5); }
+  portBox.Items.AddRange(SerialPort.GetPortNames()); if (portBox.Items.Count > 0) portBox.SelectedIndex = 0;
+  int[] windows = { 60, 300, 600, 1800 }; var windowBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 }; foreach (int w in windows) windowBox.Items.Add(w / 60 + " min"); windowBox.SelectedIndex = Array.IndexOf(windows, chart.WindowSeconds); windowBox.SelectedIndexChanged += (o, e) => { chart.WindowSeconds = windows[windowBox.SelectedIndex]; chart.Invalidate(); };
+  var intervalBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 }; foreach (int ms in AppInfo.SaveIntervalsMs) intervalBox.Items.Add(Protocol.IntervalLabel(ms)); intervalBox.SelectedIndex = Array.IndexOf(AppInfo.SaveIntervalsMs, settings.SaveIntervalMs); intervalBox.SelectedIndexChanged += (o, e) => { settings.SaveIntervalMs = AppInfo.SaveIntervalsMs[intervalBox.SelectedIndex]; settings.Save(dir); csv.SetWriteInterval(settings.SaveIntervalMs); };
+  var licenseButton = new Button { Text = "License", AutoSize = true }; licenseButton.Click += (o, e) => MessageBox.Show(this, LicenseInfo.Text, LicenseInfo.Heading);
+  connectButton.Click += (o, e) => ToggleConnection(); recordButton.Click += (o, e) => ToggleRecording();
+  var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6, 6, 6, 0) };
+  bar.Controls.AddRange(new Control[] { Caption("Port"), portBox, connectButton, Caption("Chart"), windowBox, Caption("CSV save interval"), intervalBox, recordButton, licenseButton });
+  Controls.Add(chart); Controls.Add(grid); Controls.Add(bar); Controls.Add(statusLabel);
+  timer.Tick += (o, e) => Scan(); timer.Start(); Scan();
+ }
+ static Label Caption(string text) { return new Label { Text = text, AutoSize = true, Margin = new Padding(8, 8, 0, 0) }; }
+ void ToggleConnection() {
+  if (reader != null) { reader.Dispose(); reader = null; connection = "Disconnected"; connectButton.Text = "Connect"; return; }
+  chart.Clear(); reader = new SerialReader(portBox.Text.Trim(), queue.Enqueue, s => connection = s); connectButton.Text = "Disconnect";
+ }
+ void ToggleRecording() {
+  if (csv.Active) { csv.Dispose(); recordButton.Text = "Record"; return; }
+  try { csv.SetWriteInterval(settings.SaveIntervalMs); csv.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TC10 " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".csv"), settings.ChannelNames, ','); recordButton.Text = "Stop"; }
+  catch (Exception ex) { MessageBox.Show(this, ex.Message, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+ }
+ void Scan() {
+  Sample s; while (queue.TryDequeue(out s)) { chart.Add(s); csv.Record(s); newest = s; }
+  bool stale = reader == null || newest == null || !Protocol.IsInputFresh(reader.LastInputUtc, DateTime.UtcNow);
+  for (int i = 0; i < cards.Length; i++) cards[i].SetReading(newest == null ? null : newest.channels[i], stale);
+  csv.FlushIfDue(); chart.Invalidate();
+  statusLabel.Text = connection + (csv.Active ? " · Recording " + csv.Path + " · " + csv.Rows + " rows" : "");
+ }
+ protected override void OnFormClosed(FormClosedEventArgs e) { timer.Stop(); if (reader != null) reader.Dispose(); csv.Dispose(); base.OnFormClosed(e); }
+}
+static class Program { [STAThread] static void Main() { Application.EnableVisualStyles(); Application.Run(new MainForm()); } }
 }
