@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 namespace TC10 {
@@ -98,6 +101,17 @@ public class WindowTests {
    cards[0].Controls.OfType<CheckBox>().Single().Checked = false; Assert.False(chart.VisibleChannels[0]); Assert.False(Shows(chart, Theme.Colors[0]));
    var open = ProtocolTests.Parse(ProtocolTests.Line()).channels[1]; cards[1].SetReading(open, true); Assert.False(Shows(cards[1], Color.Salmon)); cards[1].SetReading(open, false); Assert.True(Shows(cards[1], Color.Salmon));
   }
+ }
+}
+public class SerialReaderTests {
+ [Fact] public void ReadsSamplesFromTheStandIn() {
+  var path = Path.Combine(Path.GetTempPath(), "tty" + Guid.NewGuid().ToString("N")); var stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/tc10-device.py"));
+  var samples = new ConcurrentQueue<Sample>(); var statuses = new ConcurrentQueue<string>();
+  using (var device = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" \"" + path + "\"") { UseShellExecute = false })) try {
+   for (int i = 0; i < 50 && !File.Exists(path); i++) Thread.Sleep(100);
+   using (var reader = new SerialReader(path, samples.Enqueue, statuses.Enqueue)) { for (int i = 0; i < 100 && samples.Count < 3; i++) Thread.Sleep(100); Assert.True(Protocol.IsInputFresh(reader.LastInputUtc, DateTime.UtcNow), string.Join(" | ", statuses)); }
+   var got = samples.ToArray(); Assert.True(got[0].GapBefore); Assert.False(got[1].GapBefore); for (int i = 1; i < got.Length; i++) Assert.Equal(got[i - 1].seq + 1, got[i].seq); Assert.Contains("Connected", statuses);
+  } finally { device.Kill(); device.WaitForExit(); File.Delete(path); }
  }
 }
 }
