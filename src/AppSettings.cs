@@ -2,9 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 
 namespace TC10 {
  public static class AppInfo {

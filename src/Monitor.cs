@@ -5,11 +5,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Ports;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace TC10 {
 public sealed class Channel { public int ch { get; set; } public double? c { get; set; } public double? cj { get; set; } public string status { get; set; } public string raw { get; set; } }
