@@ -21,7 +21,7 @@ internal sealed class ChannelCard : Panel {
  protected override void Dispose(bool disposing) { if (disposing) { numberFont.Dispose(); compactNumberFont.Dispose(); detailFont.Dispose(); } base.Dispose(disposing); }
 }
 public sealed class CsvLog : IDisposable {
- readonly Func<long> clockMs; readonly object gate=new object(); StreamWriter writer; string[] names; char delimiter; long rows; long writtenRows; long lastFlushMs; long startedMs; int writeIntervalMs = 100; readonly StringBuilder pending = new StringBuilder();
+ readonly Func<long> clockMs; readonly object gate=new object(); StreamWriter writer; string[] names; char delimiter; long rows; long writtenRows; long lastFlushMs; long startedMs; int writeIntervalMs = AppInfo.ScanIntervalMs; readonly StringBuilder pending = new StringBuilder();
  public CsvLog() : this(() => Stopwatch.GetTimestamp() * 1000L / Stopwatch.Frequency) {}
  public CsvLog(Func<long> monotonicClockMs) { clockMs = monotonicClockMs; }
  public long Rows { get { lock(gate) return rows; } }
@@ -39,18 +39,18 @@ public sealed class CsvLog : IDisposable {
  /// </summary>
  void FlushPending() { if(pending.Length>0) { writer.Write(pending.ToString()); writer.Flush(); pending.Length=0; writtenRows=rows; } lastFlushMs=clockMs(); }
  public void Start(string path, string[] channelNames, char separator) { lock(gate) {
- if(writer!=null) throw new InvalidOperationException("Recording is already active."); if(channelNames==null || channelNames.Length!=10) throw new ArgumentException("Ten channel names are required.");
+ if(writer!=null) throw new InvalidOperationException("Recording is already active."); if(channelNames==null || channelNames.Length!=AppInfo.ChannelCount) throw new ArgumentException("Ten channel names are required.");
  // CreateNew throws if the file already exists rather than overwriting an earlier log. If writing
  // the header fails, the writer is disposed and cleared so Active stays false.
  var stream=new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read); writer=new StreamWriter(stream, new UTF8Encoding(true)); try { delimiter=separator; names=(string[])channelNames.Clone(); Path=path; rows=writtenRows=0; pending.Length=0; startedMs=lastFlushMs=clockMs();
- var head=new List<string> { "timestamp","elapsed time" }; for(int i=1;i<=10;i++) head.AddRange(new[]{"TC"+i+" name","TC"+i+" status","TC"+i+" temperature"}); writer.WriteLine(FormatFields(head)); writer.Flush();
+ var head=new List<string> { "timestamp","elapsed time" }; for(int i=1;i<=AppInfo.ChannelCount;i++) head.AddRange(new[]{"TC"+i+" name","TC"+i+" status","TC"+i+" temperature"}); writer.WriteLine(FormatFields(head)); writer.Flush();
  } catch { writer.Dispose(); writer=null; throw; } }}
  /// <summary>
  /// Elapsed time comes from the monotonic clock, so wall-clock changes cannot make it jump; it is
  /// clamped at zero and printed in seconds, e.g. 1234 ms becomes 1.234.
  /// </summary>
  public void Record(Sample s) { lock(gate) { if(writer==null) return; string timestamp=s.ReceivedUtc.ToString("o",System.Globalization.CultureInfo.InvariantCulture); string elapsed=(Math.Max(0,clockMs()-startedMs)/1000.0).ToString("F3",System.Globalization.CultureInfo.InvariantCulture);
- var fields=new List<string> { timestamp, elapsed }; for(int i=0;i<10;i++) { var ch=s.channels[i]; fields.Add(SafeName(names[i])); fields.Add(ch.status); fields.Add(Number(ch.c)); } pending.AppendLine(FormatFields(fields)); rows++;
+ var fields=new List<string> { timestamp, elapsed }; for(int i=0;i<AppInfo.ChannelCount;i++) { var ch=s.channels[i]; fields.Add(SafeName(names[i])); fields.Add(ch.status); fields.Add(Number(ch.c)); } pending.AppendLine(FormatFields(fields)); rows++;
  // Rows are buffered until the write interval has passed, or earlier once the buffer reaches 4
  // MiB, which bounds memory when the interval is long.
  if(clockMs()-lastFlushMs>=writeIntervalMs || pending.Length>=4*1024*1024) FlushPending(); }}

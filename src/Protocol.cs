@@ -35,10 +35,10 @@ namespace TC10 {
    if(line==null || line.Length>8192 || !line.TrimStart().StartsWith("{"))return false;
    try{
     var s=new JavaScriptSerializer().Deserialize<Sample>(line);
-    if(s==null || s.type!="sample" || s.protocol!=1 || s.channels==null || s.channels.Length!=10 || string.IsNullOrEmpty(s.device) || string.IsNullOrEmpty(s.boot) || s.seq<0 || s.uptime_ms<0 || s.period_ms<100 || s.period_ms>10000)return false;
+    if(s==null || s.type!="sample" || s.protocol!=1 || s.channels==null || s.channels.Length!=AppInfo.ChannelCount || string.IsNullOrEmpty(s.device) || string.IsNullOrEmpty(s.boot) || s.seq<0 || s.uptime_ms<0 || s.period_ms<100 || s.period_ms>10000)return false;
     // Temperature must be present exactly when status is "ok"; the ranges match a 2048 °C span for
     // the probe and 128 °C for the cold junction.
-    for(int i=0;i<10;i++){var c=s.channels[i];if(c==null || c.ch!=i+1 || !ValidStatus(c.status) || !Finite(c.c) || !Finite(c.cj) || (c.status=="ok")!=c.c.HasValue || (c.c.HasValue && (c.c<-2048.0 || c.c>2047.75)) || (c.cj.HasValue && (c.cj<-128.0 || c.cj>127.9375)))return false;}
+    for(int i=0;i<AppInfo.ChannelCount;i++){var c=s.channels[i];if(c==null || c.ch!=i+1 || !ValidStatus(c.status) || !Finite(c.c) || !Finite(c.cj) || (c.status=="ok")!=c.c.HasValue || (c.c.HasValue && (c.c<-2048.0 || c.c>2047.75)) || (c.cj.HasValue && (c.cj<-128.0 || c.cj>127.9375)))return false;}
     // Receive time comes from the PC clock, not the device uptime.
     s.ReceivedUtc=DateTime.UtcNow;sample=s;return true;
    }catch(ArgumentException){return false;}catch(InvalidOperationException){return false;}catch(FormatException){return false;}catch(OverflowException){return false;}

@@ -11,7 +11,7 @@ namespace TC10 {
  }
  sealed class TrendChart:Control {
   readonly List<Sample> samples=new List<Sample>();
-  public readonly bool[] VisibleChannels=Enumerable.Repeat(true,10).ToArray();
+  public readonly bool[] VisibleChannels=Enumerable.Repeat(true,AppInfo.ChannelCount).ToArray();
   public int WindowSeconds=300;
   public TrendChart(){DoubleBuffered=true;BackColor=Theme.PanelColor;}
   /// <summary>
@@ -29,7 +29,7 @@ namespace TC10 {
    DateTime end=samples.Count==0?DateTime.UtcNow:samples[samples.Count-1].ReceivedUtc;var start=end.AddSeconds(-WindowSeconds);
    var values=samples.Where(s=>s.ReceivedUtc>=start).ToList();
    double min=double.PositiveInfinity,max=double.NegativeInfinity;
-   foreach(var s in values)for(int ch=0;ch<10;ch++)if(VisibleChannels[ch] && s.channels[ch].c.HasValue){var v=s.channels[ch].c.Value;min=Math.Min(min,v);max=Math.Max(max,v);}
+   foreach(var s in values)for(int ch=0;ch<AppInfo.ChannelCount;ch++)if(VisibleChannels[ch] && s.channels[ch].c.HasValue){var v=s.channels[ch].c.Value;min=Math.Min(min,v);max=Math.Max(max,v);}
    bool has=!double.IsPositiveInfinity(min);if(!has){min=0;max=100;}
    // Pads the range by 12%, at least 2 °C, so a flat trace never divides by zero; readings of 20
    // to 30 give pad 2 and an axis of 18 to 32.
@@ -43,7 +43,7 @@ namespace TC10 {
     if(!has){string m="Waiting for temperature readings";SizeF z=g.MeasureString(m,Font);g.DrawString(m,Font,txt,g2.Left+(g2.Width-z.Width)/2,g2.Top+g2.Height/2);} 
    }
    var state=g.Save();g.SetClip(g2);
-   for(int ch=0;ch<10;ch++) if(VisibleChannels[ch]){
+   for(int ch=0;ch<AppInfo.ChannelCount;ch++) if(VisibleChannels[ch]){
     PointF? last=null;Sample lastSample=null;using(var pen=new Pen(Theme.Colors[ch],2))using(var brush=new SolidBrush(Theme.Colors[ch])){
      foreach(var s in values){
       // A missing reading breaks the line so the trace never bridges a sensor fault.
