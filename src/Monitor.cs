@@ -11,7 +11,7 @@ namespace TC10 {
 public sealed class Channel { public int ch { get; set; } public double? c { get; set; } public double? cj { get; set; } public string status { get; set; } public string raw { get; set; } }
 internal sealed class ChannelCard : Panel {
  readonly int index; Channel channel; readonly Font numberFont = new Font("Segoe UI", 21, FontStyle.Bold), compactNumberFont = new Font("Segoe UI", 16, FontStyle.Bold), detailFont = new Font("Segoe UI", 8.5F); bool stale = true;
- public ChannelCard(int number) { index = number; DoubleBuffered = true; BackColor = Theme.PanelColor; Dock = DockStyle.Fill; Margin = new Padding(0, 0, 6, 6); }
+ public ChannelCard(int channelIndex) { index = channelIndex; DoubleBuffered = true; BackColor = Theme.PanelColor; Dock = DockStyle.Fill; Margin = new Padding(0, 0, 6, 6); }
  public void SetReading(Channel c, bool old) { channel = c; stale = old; Invalidate(); }
  /// <summary>
  /// A reading counts as good only when it is fresh and its status is "ok"; in that case channel.c

@@ -23,32 +23,32 @@ namespace TC10 {
   public void Clear(){samples.Clear();Invalidate();}
   protected override void OnPaint(PaintEventArgs e){
    base.OnPaint(e);var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;
-   var g2=new Rectangle(53,24,Math.Max(1,Width-69),Math.Max(1,Height-62));
+   var plot=new Rectangle(53,24,Math.Max(1,Width-69),Math.Max(1,Height-62));
    // The window is anchored to the newest sample rather than the clock, so the trace freezes
    // instead of scrolling away when input stops.
    DateTime end=samples.Count==0?DateTime.UtcNow:samples[samples.Count-1].ReceivedUtc;var start=end.AddSeconds(-WindowSeconds);
    var values=samples.Where(s=>s.ReceivedUtc>=start).ToList();
    double min=double.PositiveInfinity,max=double.NegativeInfinity;
    foreach(var s in values)for(int ch=0;ch<AppInfo.ChannelCount;ch++)if(VisibleChannels[ch] && s.channels[ch].c.HasValue){var v=s.channels[ch].c.Value;min=Math.Min(min,v);max=Math.Max(max,v);}
-   bool has=!double.IsPositiveInfinity(min);if(!has){min=0;max=100;}
+   bool hasData=!double.IsPositiveInfinity(min);if(!hasData){min=0;max=100;}
    // Pads the range by 12%, at least 2 °C, so a flat trace never divides by zero; readings of 20
    // to 30 give pad 2 and an axis of 18 to 32.
    double pad=Math.Max(2,(max-min)*.12);min-=pad;max+=pad;
    using(var grid=new Pen(Color.FromArgb(51,65,78)))using(var txt=new SolidBrush(Theme.Muted)){
     g.DrawString("°C",Font,txt,2,0);
-    for(int i=0;i<=4;i++){float y=g2.Top+g2.Height*i/4f;g.DrawLine(grid,g2.Left,y,g2.Right,y);g.DrawString((max-(max-min)*i/4).ToString("0.#"),Font,txt,0,y-8);}
+    for(int i=0;i<=4;i++){float y=plot.Top+plot.Height*i/4f;g.DrawLine(grid,plot.Left,y,plot.Right,y);g.DrawString((max-(max-min)*i/4).ToString("0.#"),Font,txt,0,y-8);}
     // Tick labels are integer seconds: with a 300 s window they read −300s, −225s, −150s, −75s and
     // now.
-    for(int i=0;i<=4;i++){float x=g2.Left+g2.Width*i/4f;string l=i==4?"now":"−"+((WindowSeconds*(4-i)/4).ToString())+"s";g.DrawString(l,Font,txt,x-16,g2.Bottom+12);}
-    if(!has){string m="Waiting for temperature readings";SizeF z=g.MeasureString(m,Font);g.DrawString(m,Font,txt,g2.Left+(g2.Width-z.Width)/2,g2.Top+g2.Height/2);} 
+    for(int i=0;i<=4;i++){float x=plot.Left+plot.Width*i/4f;string label=i==4?"now":"−"+WindowSeconds*(4-i)/4+"s";g.DrawString(label,Font,txt,x-16,plot.Bottom+12);}
+    if(!hasData){string message="Waiting for temperature readings";SizeF size=g.MeasureString(message,Font);g.DrawString(message,Font,txt,plot.Left+(plot.Width-size.Width)/2,plot.Top+plot.Height/2);} 
    }
-   var state=g.Save();g.SetClip(g2);
+   var state=g.Save();g.SetClip(plot);
    for(int ch=0;ch<AppInfo.ChannelCount;ch++) if(VisibleChannels[ch]){
     PointF? last=null;Sample lastSample=null;using(var pen=new Pen(Theme.Colors[ch],2))using(var brush=new SolidBrush(Theme.Colors[ch])){
      foreach(var s in values){
       // A missing reading breaks the line so the trace never bridges a sensor fault.
       if(!s.channels[ch].c.HasValue){last=null;lastSample=null;continue;}
-      var p=new PointF(g2.Left+(float)((s.ReceivedUtc-start).TotalSeconds/WindowSeconds*g2.Width),g2.Bottom-(float)(((s.channels[ch].c.Value-min)/(max-min))*g2.Height));
+      var p=new PointF(plot.Left+(float)((s.ReceivedUtc-start).TotalSeconds/WindowSeconds*plot.Width),plot.Bottom-(float)(((s.channels[ch].c.Value-min)/(max-min))*plot.Height));
       // Points that cannot join the previous one, after a gap, reboot or long delay, are drawn as
       // dots.
       if(last.HasValue && lastSample!=null && Protocol.CanJoinSamples(lastSample,s))g.DrawLine(pen,last.Value,p);else g.FillEllipse(brush,p.X-2,p.Y-2,4,4);last=p;lastSample=s;
