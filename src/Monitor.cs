@@ -42,7 +42,7 @@ public sealed class CsvLog : IDisposable {
  if(writer!=null) throw new InvalidOperationException("Recording is already active."); if(channelNames==null || channelNames.Length!=AppInfo.ChannelCount) throw new ArgumentException("Ten channel names are required.");
  // CreateNew throws if the file already exists rather than overwriting an earlier log. If writing
  // the header fails, the writer is disposed and cleared so Active stays false.
- var stream=new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read); writer=new StreamWriter(stream, new UTF8Encoding(true)); try { delimiter=separator; names=(string[])channelNames.Clone(); Path=path; rows=writtenRows=0; pending.Length=0; startedMs=lastFlushMs=clockMs();
+ writer=new StreamWriter(new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read), new UTF8Encoding(true)); try { delimiter=separator; names=(string[])channelNames.Clone(); Path=path; rows=writtenRows=0; pending.Length=0; startedMs=lastFlushMs=clockMs();
  var head=new List<string> { "timestamp","elapsed time" }; for(int i=1;i<=AppInfo.ChannelCount;i++) head.AddRange(new[]{"TC"+i+" name","TC"+i+" status","TC"+i+" temperature"}); writer.WriteLine(FormatFields(head)); writer.Flush();
  } catch { writer.Dispose(); writer=null; throw; } }}
  /// <summary>
